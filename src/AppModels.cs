@@ -2,6 +2,61 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.Serialization;
+
+/// <summary>
+/// 予定か To Do の1件。同期でもそのまま送る。
+/// </summary>
+[DataContract]
+sealed class Entry
+{
+    [DataMember] public Guid Id;
+    [DataMember] public string Title;
+    [DataMember] public string Notes;
+    [DataMember] public DateTime? Date;
+    /// <summary>
+    /// 「HH:mm」の文字。TryMinutes で読む。
+    /// </summary>
+    [DataMember] public string Time;
+    [DataMember] public string EndTime;
+    [DataMember] public bool NotInSchedule;
+    [DataMember] public bool IsEvent;
+    [DataMember] public bool Done;
+    [DataMember] public Priority Priority;
+    /// <summary>
+    /// Palette と EntryIcons のキー。
+    /// </summary>
+    [DataMember] public string Color;
+    [DataMember] public string Icon;
+    /// <summary>
+    /// RepeatKind の値。RepeatEnd は RepeatKind.Key の形、Skip はとばす日のキー。
+    /// </summary>
+    [DataMember] public int Repeat;
+    [DataMember] public int RepeatDays;
+    [DataMember] public string RepeatEnd;
+    [DataMember] public List<string> Skip;
+    /// <summary>
+    /// 起きる・寝る（Routine.Wake / Routine.Sleep）。ふつうの予定は null。
+    /// </summary>
+    [DataMember] public string Routine;
+    /// <summary>
+    /// この To Do が属する予定。
+    /// </summary>
+    [DataMember] public Guid? EventId;
+
+    /// <summary>
+    /// EventsOn が返す、くり返す予定のその日の写しにだけつく日付。保存しない。
+    /// </summary>
+    public DateTime? Occurrence;
+
+    public Entry Copy()
+    {
+        var copy = (Entry)MemberwiseClone();
+        // 写しの Skip を変えても元の予定に響かないようにする。
+        if (Skip != null) copy.Skip = new List<string>(Skip);
+        return copy;
+    }
+}
 
 /// <summary>
 /// 繰り返しの設定値と、「この日やるか」の計算。

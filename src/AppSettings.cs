@@ -57,6 +57,10 @@ internal sealed class AppSettings
     [DataMember] public bool StripIcon;
     [DataMember] public bool StripColorMark;
     [DataMember] public bool StripClock;
+    /// <summary>
+    /// 帯で「いま」とする時刻を、この時間だけ前へずらす（0 はずらさない）。
+    /// </summary>
+    [DataMember] public int DayStartHour;
 
     [DataMember(EmitDefaultValue = false)] public string[] WakeTimes;
     [DataMember(EmitDefaultValue = false)] public string[] SleepTimes;

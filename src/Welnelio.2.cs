@@ -257,7 +257,7 @@ sealed partial class Welnelio : Window {
     text.Children.Add(title);
     string meta = entry.Date == null ? "期限なし" : entry.Date.Value.ToString("M月d日（ddd）", Ja);
     if (entry.IsEvent) meta = meta + "  " + TimeRange(entry);
-    if (entry.IsEvent && entry.Repeat != Repeat.None) meta = meta + "  ・" + RepeatKind.Text(entry);
+    if (entry.IsEvent && entry.Repeat != RepeatKind.None) meta = meta + "  ・" + RepeatKind.Text(entry);
     if (entry.IsEvent && entry.NotInSchedule) meta += "  ・カレンダーだけ";
     string taskCount = entry.IsEvent ? TaskCount(entry) : "";
     if (taskCount.Length > 0) meta = meta + "  ・" + taskCount;

@@ -170,22 +170,6 @@ internal sealed partial class Welnelio : Window
         public Entry Entry;
     }
 
-    /// その日のスケジュールと、期限がその日までに来ている To Do を返す
-    IEnumerable<StripLine> StripLines(DateTime date)
-    {
-        // Events come first in time order, then To Do items by priority from high to low, then by
-        // due date, then by title.
-        foreach (var e in EventsOn(date).OrderBy(e => e.Time))
-            yield return new StripLine { Text = TimeRange(e) + "　" + e.Title, Entry = e };
-        // To Do items with no date are never shown. Undone items due on or before the day stay
-        // listed, and a past due date adds the overdue label.
-        foreach (var e in entries.Where(e => !e.IsEvent && !e.Done
-            && e.Date != null && e.Date.Value <= date).OrderByDescending(e => e.Priority)
-            .ThenBy(e => e.Date).ThenBy(e => e.Title))
-            yield return new StripLine { Text = "To Do　" + (e.Date.Value < date ? "期限切れ・" : "")
-                + PriorityName(e.Priority) + "　" + e.Title, Entry = e };
-    }
-
     sealed class Block
     {
         public Entry Entry;
@@ -247,7 +231,7 @@ internal sealed partial class Welnelio : Window
         }
     }
 
-    async void SyncInBackground()
+    async void SyncLater()
     {
         await SyncAsync();
     }

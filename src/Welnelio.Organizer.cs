@@ -160,7 +160,7 @@ internal sealed partial class Welnelio : Window
             // Coming back to the window syncs again, but at most once per 30 seconds of attempts.
             if (DateTime.UtcNow - lastAttempt > TimeSpan.FromSeconds(30)) SyncLater();
         };
-        Closing += FinishSync;
+        Closing += SyncBeforeClosing;
         Closed += (sender, args) =>
         {
             syncTimer.Stop();

@@ -111,12 +111,12 @@ internal sealed partial class Welnelio : Window
                         if (index != null) RefreshList();
                         // 開いている画面の予定だけは直す。期限つきの予定は就寝まで生かしておくので、
                         // 一回つないだままだと昨日の件数のまま残ってしまう。必要なときだけ読み直す。
-                        if (miniToday != null && miniSummary.IsVisible
-                            && HaveMiniLines() != (miniSummary.Inlines.Count != 0))
-                            FillToday();
-                        if (stripToday != null && stripText.IsVisible
-                            && StripLines(date).Any() != (stripText.Inlines.Count != 0))
-                            FillMiniStrip();
+                        if (mini != null && miniSummary.IsVisible
+                            && MiniLines(date).Any() != (miniSummary.Inlines.Count != 0))
+                            DrawMini();
+                        if (mini != null && miniSummary.IsVisible
+                            && StripLines(date).Any() != (miniSummary.Inlines.Count != 0))
+                            DrawMini();
                     };
                     timer.Tick += (sender, args) => refresh();
                     stripTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(StripSeconds) };

@@ -230,19 +230,6 @@ internal sealed partial class Welnelio : Window {
         dayPeek.Child.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
     }
 
-    // A day's events, repeats included.
-    internal IEnumerable<Entry> EventsOn(DateTime day) {
-        for (var base_ = 0; base_ < this.entries.Count; base_++) {
-            var entry = entries[base_];
-            if (!entry.IsEvent || entry.Date == null) continue;
-            // This is the look-back in days for an event that started earlier and is still
-            // running. A missing or negative Duration gives 7, and otherwise it is Duration + 1,
-            // so Duration 2 looks back 3 days.
-            var span = entry.Duration == null || entry.Duration < 0 ? 7 : (double)entry.Duration + 1;
-            if (RepeatKind.Occurs(entry, day) || RepeatKind.Occurs(entry, day.AddDays(-span))) yield return entry;
-        }
-    }
-
     static string RepeatNote(Entry entry) {
         var repeat = RepeatKind.Text(entry);
         return repeat.Length == 0 ? "" : "・" + repeat;

@@ -18,8 +18,6 @@ using ProgressBar = System.Windows.Controls.ProgressBar;
 using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
 using UserControl = System.Windows.Controls.UserControl;
 
-namespace Welnelio
-{
     sealed partial class Welnelio
     {
         void SettingRow(Panel group, string title, string description, string[] options, int selected, Action<int> choose)
@@ -41,7 +39,7 @@ namespace Welnelio
                 // value is a copy made inside the loop, so each button's closure keeps its own
                 // index. Pressing the option that is already chosen does nothing.
                 Button choice = Button(options[o], () => { if (value != selected) choose(value); },
-                    primary: false, selected: o == selected, compact: true);
+                    primary: false, selected: o == selected, card: true);
                 choice.Margin = new Thickness(0, 0, 6, 4);
                 choice.MinWidth = 76;
                 AutomationProperties.SetName(choice, title + " " + options[o] + (o == selected ? "（選択中）" : ""));
@@ -71,7 +69,7 @@ namespace Welnelio
                 // Unlike SettingRow, toggle is called on every press, including for an option that
                 // is already on.
                 Button choice = Button((on[o] ? "✓ " : "") + options[o], () => toggle(value),
-                    primary: false, selected: on[o], compact: true);
+                    primary: false, selected: on[o], card: true);
                 choice.Margin = new Thickness(0, 0, 6, 4);
                 choice.MinWidth = 76;
                 AutomationProperties.SetName(choice, title + " " + options[o] + (on[o] ? "（表示中）" : "（非表示）"));
@@ -371,7 +369,7 @@ namespace Welnelio
             footer.Children.Add(next);
             if (step > 0)
             {
-                Button back = Button("戻る", () => { state.Step--; redraw(); }, compact: true);
+                Button back = Button("戻る", () => { state.Step--; redraw(); }, card: true);
                 back.Margin = new Thickness(0, 0, 8, 0);
                 back.MinWidth = 76;
                 DockPanel.SetDock(back, Dock.Right);
@@ -559,4 +557,3 @@ namespace Welnelio
             return stack;
         }
     }
-}

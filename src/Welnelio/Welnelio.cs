@@ -10,8 +10,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 
 // Welnelio ─ 予定とメモの帳
-namespace Welnelio
-{
     // 予定とメモの帳。
     sealed partial class Welnelio : Window
     {
@@ -400,4 +398,3 @@ namespace Welnelio
             return pane;
         }
     }
-}
