@@ -203,13 +203,13 @@ internal sealed partial class Welnelio : Window
         {
             BarRect frame;
             int cloaked;
+            if (window == own || !IsWindowVisible(window) || !GetWindowRect(window, out frame) || frame.Left < least || frame.Left >= right
+                || frame.Top >= work.Bottom || frame.Bottom <= work.Top || frame.Right <= frame.Left) return true;
+            // 隠れている（クローキングされた）窓と、デスクトップやタスクバーは数えない。
+            if (DwmGetWindowAttribute(window, 14 /* DWMWA_CLOAKED */, out cloaked, 4) == 0 && cloaked != 0) return true;
             var kind = new StringBuilder(64);
             GetClassName(window, kind, kind.Capacity);
-            if (window != own && IsWindowVisible(window) && !IsShellWindow(window, kind.ToString())
-                && !(DwmGetWindowAttribute(window, 14 /* DWMWA_CLOAKED */, out cloaked, 4) == 0 && cloaked != 0)
-                && GetWindowRect(window, out frame) && frame.Left >= least && frame.Left < right
-                && frame.Top < work.Bottom && frame.Bottom > work.Top && frame.Right > frame.Left)
-                right = frame.Left;
+            if (!IsShellWindow(window, kind.ToString())) right = frame.Left;
             return true;
         }, IntPtr.Zero);
         // 0x14 は SWP_NOZORDER と SWP_NOACTIVATE。

@@ -101,8 +101,9 @@ internal sealed partial class Welnelio : Window
                     {
                         // Entries are reloaded on every tick, so edits made elsewhere show up
                         // within a minute. The date is read after loading, so the summary, the
-                        // tray label and the strip count all use the same day.
-                        entries = store.Load().ToList();
+                        // tray label and the strip count all use the same day. A ledger that could
+                        // not be read at start stays unread for this run, as its page says.
+                        if (loadError == null) entries = store.Load().ToList();
                         var date = DateTime.Today;
                         SetScheduleSummary(lastSummary = ScheduleSummary(date));
                         tray.Text = TrayLabel(date);

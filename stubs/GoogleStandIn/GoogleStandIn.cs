@@ -104,13 +104,6 @@ public sealed class GoogleStandIn : IDisposable
                 accessTokens[token] = new KeyValuePair<string, DateTime>(accessTokens[token].Key, DateTime.MinValue);
     }
 
-    /// <summary>そのアカウントのドライブにあるファイルの名前と中身。</summary>
-    public Dictionary<string, byte[]> Files(string account)
-    {
-        lock (gate)
-            return FilesOf(account).ToDictionary(file => file.Name, file => file.Content);
-    }
-
     /// <summary>ファイルを置くか中身を替える（別の PC が書いたことにする）。</summary>
     public void Put(string account, string name, byte[] content)
     {
