@@ -142,6 +142,8 @@ internal sealed partial class Welnelio : Window
         dialog.Content = scroller;
         dialog.Loaded += (sender, args) => title.Focus();
         dialog.ShowDialog();
+        // 閉じたら作業用の一覧は手放す。ドラッグでの移動などが、前の編集の一覧を使わないように。
+        editorTasks = null;
     }
 
     // ラベルつきの選択ボタンの並び。押したものの番号を知らせる。
