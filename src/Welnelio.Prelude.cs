@@ -111,13 +111,9 @@ internal sealed partial class Welnelio : Window
                         lastDate = date;
                         if (index != null) RefreshList();
                         // 開いている画面の予定だけは直す。期限つきの予定は就寝まで生かしておくので、
-                        // 一回つないだままだと昨日の件数のまま残ってしまう。必要なときだけ読み直す。
-                        if (mini != null && miniSummary.IsVisible
-                            && MiniLines(date).Any() != (miniSummary.Inlines.Count != 0))
-                            DrawMini();
-                        if (mini != null && miniSummary.IsVisible
-                            && StripLines(date).Any() != (miniSummary.Inlines.Count != 0))
-                            DrawMini();
+                        // 一回つないだままだと昨日の件数のまま残ってしまう。毎分描き直すが、ふきだしを
+                        // 開いている間は閉じてしまうので、次の回に回す。
+                        if (mini != null && miniSummary.IsVisible && !miniPopup.IsOpen) DrawMini();
                     };
                     timer.Tick += (sender, args) => refresh();
                     stripTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(StripSeconds) };
