@@ -180,13 +180,15 @@ internal sealed partial class Welnelio : Window
                         }
                     }
 
+                    // Closing the main window ends the program on either start, even while the
+                    // strip window stays open in TaskbarMode 1.
+                    Closed += CloseTrayApplication;
                     if (atStartup)
                     {
                         // When started with Windows, the window is never shown, so the app must
-                        // not end when the window closes; CloseTrayApplication on Closed does the
-                        // shutdown instead.
+                        // not end when the window closes; CloseTrayApplication on Closed, hooked
+                        // above, does the shutdown instead.
                         app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                        Closed += CloseTrayApplication;
                         // 起動時に開かないが、準備まで止めない。
                         new WindowInteropHelper(this).EnsureHandle();
                         syncTimer.Start();
