@@ -192,8 +192,9 @@ sealed partial class Welnelio : Window {
       OpenDayPeek(button, date, true); };
     button.PreviewKeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs args) {
       // Both the context-menu key and Shift+F10 open the preview from the keyboard, mirroring
-      // right-click; the false argument tells OpenDayPeek that the mouse did not open it.
-      if (args.Key == Key.Apps || (args.Key == Key.F10 && System.Windows.Input.Keyboard.Modifiers == ModifierKeys.Shift)) {
+      // right-click; the false argument tells OpenDayPeek that the mouse did not open it. F10
+      // arrives as a system key, so it is read from SystemKey.
+      if (args.Key == Key.Apps || (args.Key == Key.System && args.SystemKey == Key.F10 && System.Windows.Input.Keyboard.Modifiers == ModifierKeys.Shift)) {
         args.Handled = true;
         OpenDayPeek(button, date, false); } };
 

@@ -109,9 +109,8 @@ internal sealed partial class Welnelio : Window {
       }
     }
     int height = vertical ? Math.Min((int)(48 * scale.M22), bar.Bottom - bar.Top) : bar.Bottom - bar.Top;
-    // These vertical offsets are not multiplied by the DPI scale, unlike the horizontal ones
-    // above.
-    int top = vertical ? (miniOnLeft ? bar.Top + 48 : bar.Bottom - height - 150) : bar.Top;
+    // These vertical offsets are scaled to device pixels, like the horizontal ones above.
+    int top = vertical ? (miniOnLeft ? bar.Top + (int)(48 * scale.M22) : bar.Bottom - height - (int)(150 * scale.M22)) : bar.Top;
     BarRect current;
     // When the strip already sits at the computed bounds, it skips the move and only re-asserts
     // topmost, so the 100 ms timer does not call SetWindowPos with a new size on every tick.
