@@ -326,7 +326,7 @@ using UserControl = System.Windows.Controls.UserControl;
                     GuideHeading(body, "起きる・寝る時刻", "毎日何時に起きて何時に寝るかを、曜日ごとに設定できます。"
                         + "スケジュールに「起きる」「寝る」の印と、寝ている時間の色で表示します（予定とは別です）。"
                         + "設定しないときは「なし」のまま次へ進んでください。あとから「設定」やスケジュールで変えられます。");
-                    StackPanel routines = new StackPanel { Margin = new Thickness(16, 12, 16, HoldWobble) };
+                    StackPanel routines = new StackPanel { Margin = new Thickness(16, 12, 16, NowMarkSize) };
                     // No redraw is needed here because the editor writes straight into state.Wake
                     // and state.Sleep.
                     RoutineEditor(routines, state.Wake, state.Sleep, () => { });
@@ -336,7 +336,7 @@ using UserControl = System.Windows.Controls.UserControl;
                 // Every step past 3 lands here, so step 4 is the summary page.
                 default:
                     GuideHeading(body, "準備ができました", "次の設定で始めます。あとから左の「設定」でいつでも変えられます。");
-                    StackPanel summary = new StackPanel { Margin = new Thickness(16, HoldWobble, 16, HoldWobble) };
+                    StackPanel summary = new StackPanel { Margin = new Thickness(16, NowMarkSize, 16, NowMarkSize) };
                     // TaskbarMode indexes this array, so it must stay within 0 to 2, in the same
                     // order as the options on step 1. Mode 2 means "do not show", so no side is
                     // given for it.
@@ -394,7 +394,7 @@ using UserControl = System.Windows.Controls.UserControl;
             header.Children.Add(titles);
             body.Children.Add(header);
 
-            StackPanel features = new StackPanel { Margin = new Thickness(16, HoldWobble, 16, HoldWobble) };
+            StackPanel features = new StackPanel { Margin = new Thickness(16, NowMarkSize, 16, NowMarkSize) };
             string[][] summary = {
                 new[] { "\uE80F", "今日", "今日の予定、未完了の To Do、期限切れをまとめて確認" },
                 new[] { "\uE823", "スケジュール", "1日を時間ごとに組み立てる" },
@@ -406,7 +406,7 @@ using UserControl = System.Windows.Controls.UserControl;
                 DockPanel row = new DockPanel { Margin = new Thickness(0, 6, 0, 6) };
                 TextBlock icon = Glyph(item[0], theme.Accent, 16);
                 icon.Width = 26;
-                icon.Margin = new Thickness(0, 0, HoldWobble, 0);
+                icon.Margin = new Thickness(0, 0, NowMarkSize, 0);
                 row.Children.Add(icon);
                 TextBlock name = Label(item[1], 14, theme.Ink, FontWeights.SemiBold);
                 name.Width = 96;
@@ -511,12 +511,12 @@ using UserControl = System.Windows.Controls.UserControl;
 
         FrameworkElement SampleRows(string caption, Entry[] items)
         {
-            StackPanel list = new StackPanel { Margin = new Thickness(14, HoldWobble, 14, HoldWobble) };
+            StackPanel list = new StackPanel { Margin = new Thickness(14, NowMarkSize, 14, NowMarkSize) };
             foreach (Entry entry in items)
             {
                 DockPanel line = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
                 Border mark = IconBadge(entry, 30, 15);
-                mark.Margin = new Thickness(0, 0, HoldWobble, 0);
+                mark.Margin = new Thickness(0, 0, NowMarkSize, 0);
                 line.Children.Add(mark);
                 StackPanel text = new StackPanel();
                 text.Children.Add(Label(entry.Title, 13, theme.Ink, FontWeights.SemiBold));
@@ -542,7 +542,7 @@ using UserControl = System.Windows.Controls.UserControl;
             WrapPanel palette = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
             foreach (Hue hue in Palette.Hues)
             {
-                StackPanel item = new StackPanel { Margin = new Thickness(0, 0, HoldWobble, 6), Width = 44 };
+                StackPanel item = new StackPanel { Margin = new Thickness(0, 0, NowMarkSize, 6), Width = 44 };
                 FrameworkElement dot = Swatch(hue.Key, 26);
                 dot.HorizontalAlignment = HorizontalAlignment.Center;
                 item.Children.Add(dot);

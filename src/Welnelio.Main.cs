@@ -21,7 +21,7 @@ internal sealed partial class Welnelio : Window
 {
     // ----- 定数 -----
     const double HourHeight = 60;                // スケジュールの 1 時間の高さ
-    const double HoldWobble = 10;                // 「いま」の印の直径。余白にも使う
+    const double NowMarkSize = 10;               // 「いま」の印の直径。余白にも使う
     const int ShortEvent = 30;                   // 終わりのない予定の長さ（分）
     const int LastMinute = 23 * 60 + 59;         // 23:59
     const double CalendarDayHeight = 100;        // 日付と 3 件の予定が入る高さ

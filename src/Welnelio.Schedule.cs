@@ -48,7 +48,7 @@ sealed partial class Welnelio
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(5),
                 Padding = new Thickness(7, 1, 7, 2),
-                Margin = new Thickness(HoldWobble, 0, 0, 0),
+                Margin = new Thickness(NowMarkSize, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = Label("今日", 12, theme.Accent, FontWeights.SemiBold)
             };
@@ -219,9 +219,9 @@ sealed partial class Welnelio
 
         if (day == DateTime.Today)
         {
-            Grid hold = new Grid { Height = HoldWobble, IsHitTestVisible = false };
+            Grid hold = new Grid { Height = NowMarkSize, IsHitTestVisible = false };
             hold.Children.Add(new Border { Height = 2, Background = theme.Warning, Margin = new Thickness(4, 0, 0, 0) });
-            hold.Children.Add(new System.Windows.Shapes.Ellipse { Width = HoldWobble, Height = HoldWobble, Fill = theme.Warning, HorizontalAlignment = HorizontalAlignment.Left });
+            hold.Children.Add(new System.Windows.Shapes.Ellipse { Width = NowMarkSize, Height = NowMarkSize, Fill = theme.Warning, HorizontalAlignment = HorizontalAlignment.Left });
             Canvas.SetTop(hold, NowTop());
             Canvas.SetLeft(hold, -5);
             layer.Children.Add(hold);

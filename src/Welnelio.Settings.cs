@@ -157,7 +157,7 @@ using System.Windows.Threading;
             {
                 Background = theme.Tint, BorderBrush = theme.Accent, BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(5), Padding = new Thickness(7, 1, 7, 2),
-                Margin = new Thickness(0, 0, HoldWobble, 0), MinWidth = 40,
+                Margin = new Thickness(0, 0, NowMarkSize, 0), MinWidth = 40,
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = Label(caption, 12, theme.Accent, FontWeights.SemiBold)
             };
@@ -236,7 +236,7 @@ using System.Windows.Threading;
 
             // ---------- 見た目 ----------
             StackPanel appearance = SettingsGroup("見た目");
-            var colorPane = new StackPanel { Margin = new Thickness(16, 12, 16, HoldWobble) };
+            var colorPane = new StackPanel { Margin = new Thickness(16, 12, 16, NowMarkSize) };
             colorPane.Children.Add(Label("テーマカラー", 14, theme.Ink, FontWeights.SemiBold));
             var colorHint = Label("ボタン、選んでいる項目、予定の色などに使う色です。色をつけていない予定もこの色になります。いまの色：" + theme.Hue.Name, 12, theme.Muted);
             colorHint.TextWrapping = TextWrapping.Wrap;
@@ -249,10 +249,10 @@ using System.Windows.Threading;
 
             // ---------- 起きる・寝る時刻 ----------
             StackPanel routineGroup = SettingsGroup("起きる・寝る時刻");
-            var routinePane = new StackPanel { Margin = new Thickness(16, 12, 16, HoldWobble) };
+            var routinePane = new StackPanel { Margin = new Thickness(16, 12, 16, NowMarkSize) };
             var routineHint = Label("毎日何時に起きて何時に寝るかを、曜日ごとに設定します。スケジュールに「起きる」「寝る」の印と、寝ている時間の色で表示します（予定とは別です）。スケジュールの印を押すと、1 日だけ変えることもできます。", 12, theme.Muted);
             routineHint.TextWrapping = TextWrapping.Wrap;
-            routineHint.Margin = new Thickness(0, 0, 0, HoldWobble);
+            routineHint.Margin = new Thickness(0, 0, 0, NowMarkSize);
             routinePane.Children.Add(routineHint);
             string[] wake = Routine.Week(settings, "wake");
             string[] sleep = Routine.Week(settings, "sleep");

@@ -32,7 +32,7 @@ sealed partial class Welnelio : Window {
   private void AddMetric(Panel panel, string caption, int count, string glyph, Action action) {
     var metric = new DockPanel();
     var mark = new Border{ Width = 34, Height = 34, CornerRadius = new CornerRadius(8), Background = theme.Tint,
-      Child = Glyph(glyph, theme.Accent, 16), Margin = new Thickness(0, 0, HoldWobble, 0), VerticalAlignment = VerticalAlignment.Center };
+      Child = Glyph(glyph, theme.Accent, 16), Margin = new Thickness(0, 0, NowMarkSize, 0), VerticalAlignment = VerticalAlignment.Center };
     DockPanel.SetDock(mark, Dock.Left);
     metric.Children.Add(mark);
     var text = new StackPanel();
@@ -44,7 +44,7 @@ sealed partial class Welnelio : Window {
     // content is a panel with no text name of its own.
     AutomationProperties.SetName(button, caption + " " + count);
     button.HorizontalContentAlignment = HorizontalAlignment.Left;
-    button.Margin = new Thickness(4, 0, 4, 0); button.Padding = new Thickness(12, 12, HoldWobble, 12);
+    button.Margin = new Thickness(4, 0, 4, 0); button.Padding = new Thickness(12, 12, NowMarkSize, 12);
     panel.Children.Add(button); }
   private void DrawTasks() {
     Header("To Do", "やることや期限を管理", "タスクを追加", delegate { Edit(null, false, null); });
@@ -85,7 +85,7 @@ sealed partial class Welnelio : Window {
     Header("カレンダー", "予定と To Do の期限を確認。日付を右クリックすると、その日の予定を表示します", "予定を追加", delegate { Edit(null, true, selectedDay); });
     var card = new StackPanel{ Margin = new Thickness(13) };
     content.Children.Add(Card(card, new Thickness(0, 0, 0, 19)));
-    var nav = new DockPanel{ Margin = new Thickness(2, 0, 2, HoldWobble) };
+    var nav = new DockPanel{ Margin = new Thickness(2, 0, 2, NowMarkSize) };
     var buttons = new StackPanel{ Orientation = Orientation.Horizontal };
     buttons.Children.Add(CalendarButton("今日", "今日へ移動", delegate { ShowDay(DateTime.Today); }));
     // The month before year 1 January cannot be represented, so the previous button is disabled

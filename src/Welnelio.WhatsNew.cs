@@ -69,7 +69,7 @@ internal sealed partial class Welnelio : Window
             DockPanel line = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
             TextBlock glyph = Glyph(change.Glyph, theme.Accent, 18);
             glyph.Width = 28;
-            glyph.Margin = new Thickness(0, 0, HoldWobble, 0);
+            glyph.Margin = new Thickness(0, 0, NowMarkSize, 0);
             line.Children.Add(glyph);
             TextBlock name = Label(change.Title, 16, theme.Ink, FontWeights.SemiBold);
             name.TextWrapping = TextWrapping.Wrap;

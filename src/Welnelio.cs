@@ -211,7 +211,7 @@ internal sealed partial class Welnelio : Window {
       var date = Label(DateTime.Today.ToString("M/d（ddd）", Ja), 12, bar.Muted, FontWeights.Normal);
       date.Margin = new Thickness(0, 0, 7, 0); row.Children.Add(date);
     }
-    var chevron = Glyph("\uE70e", bar.Muted, HoldWobble);
+    var chevron = Glyph("\uE70e", bar.Muted, NowMarkSize);
     chevron.Margin = new Thickness(4, 0, 0, 0);
     DockPanel.SetDock(chevron, Dock.Right); row.Children.Add(chevron);
     if (settings.StripCount) {
@@ -383,7 +383,7 @@ internal sealed partial class Welnelio : Window {
     var brand = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 2, 0, 30) };
     brand.Children.Add(BrandMark(34, 16));
     var brandText = Label("Welnelio", 21, theme.Ink, FontWeights.SemiBold);
-    brandText.Margin = new Thickness(HoldWobble, 0, 0, 0); brand.Children.Add(brandText);
+    brandText.Margin = new Thickness(NowMarkSize, 0, 0, 0); brand.Children.Add(brandText);
     sidebar.Children.Add(brand);
     AddNav("今日", "\uE823", 0);
     AddNav("スケジュール", "\uE8BF", 4);
