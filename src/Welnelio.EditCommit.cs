@@ -106,7 +106,7 @@ internal sealed partial class Welnelio : Window {
             glyph.HorizontalAlignment = HorizontalAlignment.Center;
             cell.Children.Add(glyph);
             // the name's first word is what fits the button;
-            // full name in the tooltip and in its name (WE-1k)
+            // full name in the tooltip and in its name
             var abbr = icon.Name.Split('・')[0];
             var caption = Label(abbr, 10, theme.Muted);
             caption.HorizontalAlignment = HorizontalAlignment.Center;
@@ -139,8 +139,8 @@ internal sealed partial class Welnelio : Window {
 
     // One day's content, for the day peek and the
     // overflow peek alike: the day's items, each
-    // reachable by click ("edits from any view" reaches
-    // cramped cells too, WI-1b), and the two popup jumps.
+    // reachable by click (so edits reach cramped cells
+    // too), and the two popup jumps.
     internal Border DayPeekContent(DateTime day) {
         var column = new StackPanel { Width = 320, Margin = new Thickness(14, 12, 14, 12) };
         var heading = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
@@ -338,7 +338,7 @@ internal sealed partial class Welnelio : Window {
         // 3/12 gives 2. With no edited date the shift is 0.
         var daysMoved = edited.Date != null ? (int)(edited.Date.Value.Date - day).TotalDays : 0;
         var index = result.FindIndex(e => e.Id == series.Id);
-        // A one-event series has no "following" to keep (WR-1).
+        // A one-event series has no "following" to keep.
         if (scope == 1 && day <= series.Date.Value.Date) scope = 2;
         if (scope == 0) {
             // skipping a day keeps the series
@@ -417,7 +417,7 @@ internal sealed partial class Welnelio : Window {
     internal List<Entry> DeleteFromSeries(Entry series, DateTime day, int scope) {
         var result = new List<Entry>(entries);
         var index = result.FindIndex(e => e.Id == series.Id);
-        // A one-event series has no "following" to keep (WR-1).
+        // A one-event series has no "following" to keep.
         if (scope == 1 && day <= series.Date.Value.Date) scope = 2;
         day = day.Date;
         // Tasks are detached (target null) before the entry is removed or trimmed. The predicate
