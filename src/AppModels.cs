@@ -316,9 +316,9 @@ static class Routine
         // earlier ones on shared days.
         foreach (Entry entry in mine)
         {
-            int bits = entry.Repeat == RepeatKind.Daily ? 127
+            int bits = entry.Repeat == RepeatKind.Daily ? RepeatKind.AllDays
                 : entry.Repeat == RepeatKind.Weekly ? 1 << (int)entry.Date.Value.DayOfWeek
-                : entry.Repeat == RepeatKind.Days ? entry.RepeatDays & 127 : 0;
+                : entry.Repeat == RepeatKind.Days ? entry.RepeatDays & RepeatKind.AllDays : 0;
             for (int d = 0; d < 7; d++) if ((bits >> d & 1) == 1) times[d] = entry.Time;
         }
         return times;

@@ -65,8 +65,8 @@ internal sealed partial class Welnelio : Window {
             var auto = EntryIcons.Auto(title());
             // "none" shows no icon. An unknown or null key falls back to the icon chosen from the
             // title.
-            var current = chosen == "none" ? null : (EntryIcons.Find(chosen) ?? auto);
-            var caption = chosen == "none" ? "なし" : EntryIcons.Find(chosen) != null ? current.Name : auto != null ? "自動：" + auto.Name : "自動（タイトルに合うアイコンはまだありません）";
+            var current = chosen == EntryIcons.NoneKey ? null : (EntryIcons.Find(chosen) ?? auto);
+            var caption = chosen == EntryIcons.NoneKey ? "なし" : EntryIcons.Find(chosen) != null ? current.Name : auto != null ? "自動：" + auto.Name : "自動（タイトルに合うアイコンはまだありません）";
             var grid = new DockPanel();
             var tile = new Border {
                 Width = 26, Height = 26,
@@ -93,7 +93,7 @@ internal sealed partial class Welnelio : Window {
         var automatic = Button("自動（タイトルから）", () => pick(null), false, false, true);
         AutomationProperties.SetName(automatic, "アイコン 自動");
         specials.Children.Add(automatic);
-        var none = Button("なし", () => pick("none"), false, false, true);
+        var none = Button("なし", () => pick(EntryIcons.NoneKey), false, false, true);
         none.Margin = new Thickness(6, 0, 0, 0);
         AutomationProperties.SetName(none, "アイコン なし");
         specials.Children.Add(none);
@@ -351,7 +351,7 @@ internal sealed partial class Welnelio : Window {
             occurrence.Id = Guid.NewGuid();
             // Clearing every repeat field makes the copy occur only on its own date. It would
             // otherwise repeat alongside the series it was split from.
-            occurrence.Repeat = 0; occurrence.RepeatDays = 0; occurrence.RepeatEnd = null; occurrence.Skip = null;
+            occurrence.Repeat = RepeatKind.None; occurrence.RepeatDays = 0; occurrence.RepeatEnd = null; occurrence.Skip = null;
             result.Add(occurrence);
             // この回のタスクだけが新しい予定へ移る。
             MoveTasks(result, series.Id, d => d == day, occurrence.Id, daysMoved);
@@ -366,7 +366,7 @@ internal sealed partial class Welnelio : Window {
             result[index] = head;
             var tail = edited.Copy();
             tail.Id = Guid.NewGuid();
-            if (tail.Repeat != 0) {
+            if (tail.Repeat != RepeatKind.None) {
                 tail.RepeatEnd = series.RepeatEnd;
                 var skips = series.Skip ?? new List<string>();
                 // The ordinal comparison only matches date order if RepeatKind.Key produces
@@ -386,7 +386,7 @@ internal sealed partial class Welnelio : Window {
             // The series start moves by the same offset as the edited occurrence. Dragging the
             // 3/10 occurrence to 3/12 moves a 3/1 start to 3/3.
             changed.Date = series.Date.Value.Date.AddDays((edited.Date.Value.Date - day).TotalDays);
-            if (changed.Repeat != 0) {
+            if (changed.Repeat != RepeatKind.None) {
                 changed.RepeatEnd = series.RepeatEnd;
                 // The skip list is copied so that the new entry and the old series share no list.
                 changed.Skip = series.Skip == null ? null : new List<string>(series.Skip);

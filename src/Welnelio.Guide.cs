@@ -200,8 +200,8 @@ using UserControl = System.Windows.Controls.UserControl;
                 Left = miniOnLeft,
                 AutoStart = launching,
                 CurrentAutoStart = launching,
-                Wake = Routine.Week(settings, "wake"),
-                Sleep = Routine.Week(settings, "sleep"),
+                Wake = Routine.Week(settings, Routine.Wake),
+                Sleep = Routine.Week(settings, Routine.Sleep),
             };
             Draw();
         }
@@ -214,8 +214,8 @@ using UserControl = System.Windows.Controls.UserControl;
                 // The wake and sleep times live in the guide state while it runs and are written
                 // into the draft only when the user applies. Skipping therefore leaves the
                 // settings untouched.
-                Routine.SetWeek(state.Draft, "wake", state.Wake);
-                Routine.SetWeek(state.Draft, "sleep", state.Sleep);
+                Routine.SetWeek(state.Draft, Routine.Wake, state.Wake);
+                Routine.SetWeek(state.Draft, Routine.Sleep, state.Sleep);
             }
             AppSettings chosen = apply ? state.Draft : settings;
             try
@@ -341,7 +341,7 @@ using UserControl = System.Windows.Controls.UserControl;
                     // order as the options on step 1. Mode 2 means "do not show", so no side is
                     // given for it.
                     GuideSummary(summary, "タスクバーの表示", new[] { "最小化したとき", "常に表示", "表示しない" }[draft.TaskbarMode]
-                        + (draft.TaskbarMode == 2 ? "" : "・" + (state.Left ? "左側" : "右側")));
+                        + (draft.TaskbarMode == AppSettings.TaskbarNever ? "" : "・" + (state.Left ? "左側" : "右側")));
                     GuideSummary(summary, "全画面表示のとき", draft.KeepOnFullscreen ? "隠さない" : "隠す");
                     GuideSummary(summary, "閉じるボタン（×）", draft.QuitOnClose ? "終了する" : "通知領域に残す");
                     GuideSummary(summary, "Windows の起動時", state.AutoStart ? "自動で起動する" : "起動しない");
@@ -474,7 +474,7 @@ using UserControl = System.Windows.Controls.UserControl;
             bar.Children.Add(clock);
 
             // Mode 2 means the strip is not shown, so the preview draws no band.
-            if (mode != 2)
+            if (mode != AppSettings.TaskbarNever)
             {
                 StackPanel band = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = left ? HorizontalAlignment.Left : HorizontalAlignment.Right,
@@ -491,7 +491,7 @@ using UserControl = System.Windows.Controls.UserControl;
             }
 
             // 選んだ表示のしかたの説明。
-            TextBlock note = Label(mode == 2 ? "タスクバーには表示しません。" : mode == 1 ? "いつも表示します。"
+            TextBlock note = Label(mode == AppSettings.TaskbarNever ? "タスクバーには表示しません。" : mode == AppSettings.TaskbarAlways ? "いつも表示します。"
                 : "Welnelio を最小化している間だけ表示します。", 12, theme.Muted);
             note.Margin = new Thickness(2, 6, 0, 14);
             return new StackPanel { Children = { bar, note } };

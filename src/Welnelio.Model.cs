@@ -215,7 +215,7 @@ internal sealed partial class Welnelio : Window
             // Skips To Do items, routine entries and events that do not occur on the day. Repeat
             // rules are checked in RepeatKind.Occurs.
             if (!e.IsEvent || e.Routine != null || !RepeatKind.Occurs(e, day)) continue;
-            if (e.Repeat == 0)
+            if (e.Repeat == RepeatKind.None)
             {
                 // A one-off event is returned as the stored object itself, so changes to it affect
                 // the saved entry.

@@ -46,13 +46,13 @@ internal sealed partial class Welnelio : Window
                 dayButtons[i].BorderBrush = on ? theme.Accent : theme.Line;
                 AutomationProperties.SetName(dayButtons[i], "曜日 " + RepeatKind.DayNames[i] + (on ? "（選択中）" : ""));
             }
-            days7.Visibility = kind == 4 ? Visibility.Visible : Visibility.Collapsed;
+            days7.Visibility = kind == RepeatKind.Days ? Visibility.Visible : Visibility.Collapsed;
             var day = date() ?? DateTime.Today;
             // This is a throwaway Entry built only so RepeatKind.Text can word the hint. It is
             // never stored.
             var e = new Entry { IsEvent = true, Date = day, Repeat = kind, RepeatDays = days };
-            hint.Text = kind == 0 ? "この日だけの予定です。"
-                : kind == 4 && (days & 0x7F) == 0 ? "繰り返す曜日を選んでください。"
+            hint.Text = kind == RepeatKind.None ? "この日だけの予定です。"
+                : kind == RepeatKind.Days && (days & RepeatKind.AllDays) == 0 ? "繰り返す曜日を選んでください。"
                 : RepeatKind.Text(e) + "、" + day.ToString("M月d日", Ja) + "から繰り返します。変更や削除のときに、その日だけかどうかを選べます。";
         };
         for (int i = 0; i < types.Length; i++)
@@ -62,7 +62,7 @@ internal sealed partial class Welnelio : Window
             {
                 kind = value;
                 // 曜日を選ぶときは、選ばれていなければ日付の曜日から始める
-                if (kind == 4 && (days & 0x7F) == 0) days = 1 << (int)(date() ?? DateTime.Today).DayOfWeek;
+                if (kind == RepeatKind.Days && (days & RepeatKind.AllDays) == 0) days = 1 << (int)(date() ?? DateTime.Today).DayOfWeek;
                 change(kind, days);
                 show();
             }, false, false, true);
@@ -98,7 +98,7 @@ internal sealed partial class Welnelio : Window
         if (loadError != null || !entries.Any(e => e.Routine != null)) return;
         var now = settings.Copy();
         bool changed = false;
-        foreach (var kind in new[] { "wake", "sleep" })
+        foreach (var kind in new[] { Routine.Wake, Routine.Sleep })
         {
             // Each kind is handled separately. If any weekday already has a time in settings, the
             // event-based times for that kind are ignored, although those events are still removed
@@ -129,15 +129,15 @@ internal sealed partial class Welnelio : Window
     void AddRoutineMarks(DateTime day, Canvas layer, List<Action<double>> resize)
     {
         int wake, sleep, before;
-        bool hasWake = TryMinutes(Routine.On(settings, "wake", day), out wake);
-        bool hasSleep = TryMinutes(Routine.On(settings, "sleep", day), out sleep);
+        bool hasWake = TryMinutes(Routine.On(settings, Routine.Wake, day), out wake);
+        bool hasSleep = TryMinutes(Routine.On(settings, Routine.Sleep, day), out sleep);
         // A sleep time before 12:00 is treated as past midnight and belongs to the next day's
         // column. For example, a sleep time of 01:30 (90 minutes) on Monday draws no band or mark
         // on Monday. It shows at 01:30 on Tuesday instead.
         bool wrapsSleep = hasSleep && sleep < 12 * 60;       // 日付をまたいで寝る日の就寝は、次の日の列に出す
         // This uses the same noon rule for the previous day. Only a past-midnight sleep from
         // yesterday starts this morning's night band.
-        bool hadSleep = TryMinutes(Routine.On(settings, "sleep", day.AddDays(-1)), out before) && before < 12 * 60;
+        bool hadSleep = TryMinutes(Routine.On(settings, Routine.Sleep, day.AddDays(-1)), out before) && before < 12 * 60;
         Action<int, int> span = (from, to) =>
         {
             if (to <= from) return;
@@ -151,17 +151,17 @@ internal sealed partial class Welnelio : Window
         // 夜の帯は、前の夜の就寝（なければ0時）から起床まで、そして就寝から24時まで。
         if (hasWake) span(hadSleep ? before : 0, wake);
         if (hasSleep && !wrapsSleep) span(sleep, 24 * 60);
-        if (hasWake) RoutineMark(day, "wake", wake, layer, resize);
-        if (hasSleep && !wrapsSleep) RoutineMark(day, "sleep", sleep, layer, resize);
+        if (hasWake) RoutineMark(day, Routine.Wake, wake, layer, resize);
+        if (hasSleep && !wrapsSleep) RoutineMark(day, Routine.Sleep, sleep, layer, resize);
         // The tag carries yesterday's date, so editing it changes the day the sleep actually
         // belongs to.
-        if (hadSleep) RoutineMark(day.AddDays(-1), "sleep", before, layer, resize);
+        if (hadSleep) RoutineMark(day.AddDays(-1), Routine.Sleep, before, layer, resize);
     }
 
     // いつもの時刻の線と、タグ（アイコンと時刻。押すと編集画面）。
     void RoutineMark(DateTime day, string kind, int minute, Canvas layer, List<Action<double>> resize)
     {
-        bool wake = kind == "wake";
+        bool wake = kind == Routine.Wake;
         var ink = wake ? theme.Warning : theme.Accent;
         var line = new Border { Height = 2, Background = ink, Opacity = 0.7, IsHitTestVisible = false };
         Canvas.SetTop(line, minute * HourHeight / 60 - 1);
@@ -248,7 +248,7 @@ internal sealed partial class Welnelio : Window
         date.Margin = new Thickness(0, 2, 0, 14);
         panel.Children.Add(date);
         TimePickerField(panel, Routine.Title(kind) + "時刻", "なし", time, timeChanged,
-            () => DateTime.Today.AddHours(kind == "wake" ? 7 : 23), null);
+            () => DateTime.Today.AddHours(kind == Routine.Wake ? 7 : 23), null);
         string dayName = RepeatKind.DayNames[(int)day.DayOfWeek] + "曜日";
         ChoiceField(panel, "変える範囲", new[] { "この日だけ", "毎週" + dayName }, 0, scopeChanged);
         string describe = "「毎週" + dayName + "」にすると、設定の「起きる・寝る時刻」の" + dayName + "も変わります。";
@@ -277,8 +277,8 @@ internal sealed partial class Welnelio : Window
     string RoutineText(DateTime day)
     {
         var parts = new List<string>();
-        string wake = Routine.On(settings, "wake", day);
-        string sleep = Routine.On(settings, "sleep", day);
+        string wake = Routine.On(settings, Routine.Wake, day);
+        string sleep = Routine.On(settings, Routine.Sleep, day);
         if (wake != null) parts.Add("起きる " + wake);
         if (sleep != null) parts.Add("寝る " + sleep);
         return parts.Count == 0 ? null : string.Join("・", parts);

@@ -328,12 +328,12 @@ sealed partial class Welnelio
         // round(7.48)=7 → shift 35; −2 minutes rounds to 0, so a small jitter leaves the times
         // unchanged.
         int shift = ((int)Math.Round(movedMinutes / 5)) * 5;
-        // Kind 2 moves only the start: it never goes below 0 and always stays at least 5 minutes
+        // Top moves only the start: it never goes below 0 and always stays at least 5 minutes
         // before the end, so a top-edge drag cannot invert or empty the block.
-        if (kind == 2) return Tuple.Create(Math.Max(0, Math.Min(start + shift, end - 5)), end);
-        // Kind 3 moves only the end: it stays at least 5 minutes after the start and never passes
+        if (kind == (int)DragKind.Top) return Tuple.Create(Math.Max(0, Math.Min(start + shift, end - 5)), end);
+        // Bottom moves only the end: it stays at least 5 minutes after the start and never passes
         // LastMinute.
-        if (kind == 3) return Tuple.Create(start, Math.Min(LastMinute, Math.Max(end + shift, start + 5)));
+        if (kind == (int)DragKind.Bottom) return Tuple.Create(start, Math.Min(LastMinute, Math.Max(end + shift, start + 5)));
         // Any other kind moves the whole block and keeps its length; the start is clamped so that
         // start + length never passes LastMinute, e.g. a 90-minute block can start no later than
         // LastMinute − 90.
@@ -425,9 +425,8 @@ sealed partial class Welnelio
             // the button, into minutes; measuring in the button would drift because the button
             // itself moves during the drag.
             double moved = (args.GetPosition(parent).Y - downY) * 60 / HourHeight;
-            // The cast relies on the DragKind values matching the numbers DragTimes tests (2 for
-            // the top edge, 3 for the bottom, anything else moves the block); reordering the enum
-            // would change which edge a drag affects.
+            // DragTimes tells the edges apart by the DragKind value (Top or Bottom; anything else
+            // moves the block).
             Tuple<int, int> range = DragTimes((int)kind, block.Start, block.End, moved);
             start0 = range.Item1; end0 = range.Item2;
             // An open-ended entry stays open while being moved or while its top edge is dragged;
@@ -444,8 +443,8 @@ sealed partial class Welnelio
             // release point.
             if (kind == DragKind.Waiting && held.ElapsedMilliseconds >= 400 && layer() != null)
             {
-                // 4 is not 2 or 3, so DragTimes takes the whole-block move path.
-                Tuple<int, int> range = DragTimes(4, block.Start, block.End, (args.GetPosition(layer()).Y - downY) * 60 / HourHeight);
+                // Move is neither edge, so DragTimes takes the whole-block move path.
+                Tuple<int, int> range = DragTimes((int)DragKind.Move, block.Start, block.End, (args.GetPosition(layer()).Y - downY) * 60 / HourHeight);
                 start0 = range.Item1; end0 = range.Item2;
                 kind = DragKind.Move;
             }

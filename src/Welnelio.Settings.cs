@@ -219,8 +219,8 @@ using System.Windows.Threading;
             if (hiddenInTray == null) return;   // 通知領域に片づけていないときは、次に片づけるときに合わせる
             // Mode 1 keeps the mini view open all the time. In other modes it is closed when the
             // mode is 2, or when the window is no longer simply minimized.
-            if (settings.TaskbarMode == 1) { if (mini == null) ShowMini(); }
-            else if (mini != null && (settings.TaskbarMode == 2 || !IsVisible || WindowState != WindowState.Minimized))
+            if (settings.TaskbarMode == AppSettings.TaskbarAlways) { if (mini == null) ShowMini(); }
+            else if (mini != null && (settings.TaskbarMode == AppSettings.TaskbarNever || !IsVisible || WindowState != WindowState.Minimized))
                 mini.Close();
         }
 
@@ -243,7 +243,7 @@ using System.Windows.Threading;
             colorHint.Margin = new Thickness(0, 2, 0, 9);
             colorPane.Children.Add(colorHint);
             ColorChoices(colorPane, "テーマカラー", theme.Hue.Key, false,
-                value => ChangeSettings(s => s.ThemeColor = value == "blue" ? null : value),
+                value => ChangeSettings(s => s.ThemeColor = value == Palette.DefaultKey ? null : value),
                 new Thickness(-1, 0, 0, 0));
             appearance.Children.Add(colorPane);
 
@@ -254,14 +254,14 @@ using System.Windows.Threading;
             routineHint.TextWrapping = TextWrapping.Wrap;
             routineHint.Margin = new Thickness(0, 0, 0, NowMarkSize);
             routinePane.Children.Add(routineHint);
-            string[] wake = Routine.Week(settings, "wake");
-            string[] sleep = Routine.Week(settings, "sleep");
+            string[] wake = Routine.Week(settings, Routine.Wake);
+            string[] sleep = Routine.Week(settings, Routine.Sleep);
             RoutineEditor(routinePane, wake, sleep,
                 delegate
                 {
                     // The editor works directly on the wake and sleep arrays, and both weeks are
                     // written back together in one save.
-                    ChangeSettings(s => { Routine.SetWeek(s, "wake", wake); Routine.SetWeek(s, "sleep", sleep); });
+                    ChangeSettings(s => { Routine.SetWeek(s, Routine.Wake, wake); Routine.SetWeek(s, Routine.Sleep, sleep); });
                 });
             routineGroup.Children.Add(routinePane);
 

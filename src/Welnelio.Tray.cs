@@ -160,7 +160,7 @@ internal sealed partial class Welnelio : Window
                     timer.Start();
                     stripTimer.Start();
                     // 常設帯は開いた瞬間から帯にする。設定とウィンドウが両方揃ったここで行う。
-                    if (settings.TaskbarMode == 1)
+                    if (settings.TaskbarMode == AppSettings.TaskbarAlways)
                         Dispatcher.BeginInvoke((Action)ApplyTaskbarMode);
                     tray.Visible = true;
                     OfferSetupGuide();
@@ -331,7 +331,7 @@ internal sealed partial class Welnelio : Window
     private void CloseMiniOrList()
     {
         if (mini == null) return;
-        if (settings.TaskbarMode == 1)
+        if (settings.TaskbarMode == AppSettings.TaskbarAlways)
         {
             // In taskbar mode the strip window stays in place and only its popup closes.
             if (miniPopup != null) miniPopup.IsOpen = false;   // 帯版はふきだしだけ畳み、帯には残す
@@ -401,27 +401,27 @@ internal sealed partial class Welnelio : Window
             Func<Tuple<Entry, int, int, bool>, bool> current = (e) =>
                 e.Item4 && e.Item2 <= minute && minute < (e.Item3 > e.Item2 ? e.Item3 : e.Item2 + ShortEvent);
             // 範囲を絞るときは、終日のもの・いまのもの・（指定により）次の予定だけを残す。
-            if (settings.StripRange != 0)
+            if (settings.StripRange != AppSettings.RangeAll)
             {
                 // Only timed events that start after the current minute count; when there are
                 // none, next stays -1, which no timed start can equal.
                 var later = events.Where(e => e.Item4 && e.Item2 > minute).ToList();
                 int next = later.Count == 0 ? -1 : later.Min(e => e.Item2);
                 events = events.Where(e => !e.Item4 || current(e)
-                    || (settings.StripRange == 1 && e.Item4 && e.Item2 == next)).ToList();
+                    || (settings.StripRange == AppSettings.RangeNowAndNext && e.Item4 && e.Item2 == next)).ToList();
             }
             var nowEvents = events.Where(current).ToList();
             List<StripLine> overlap = null;
-            if (nowEvents.Count > 1 && settings.StripOverlap != 0)
+            if (nowEvents.Count > 1 && settings.StripOverlap != AppSettings.OverlapAll)
             {
                 // 重なったときに、帯の並びにも出す分を一件に絞る。
                 Tuple<Entry, int, int, bool> keep = null;
                 // Setting 1 keeps the most recently started overlapping event and setting 2 the
                 // earliest; ties go to the one ending first. Any other value leaves keep null, and
                 // the overlaps are merged into one line.
-                if (settings.StripOverlap == 1) keep = nowEvents
+                if (settings.StripOverlap == AppSettings.OverlapLatest) keep = nowEvents
                     .OrderByDescending(e => e.Item2).ThenBy(e => e.Item3).First();
-                else if (settings.StripOverlap == 2) keep = nowEvents
+                else if (settings.StripOverlap == AppSettings.OverlapEarliest) keep = nowEvents
                     .OrderBy(e => e.Item2).ThenBy(e => e.Item3).First();
                 // The position is taken before the filter below removes the overlapping events, so
                 // the merged line can land where the first one stood. Math.Min covers the case
@@ -452,7 +452,7 @@ internal sealed partial class Welnelio : Window
                 items.Add(new StripLine { Text = StripEventText(item.Item1, item.Item2, item.Item3, item.Item4, minute), Entry = item.Item1 });
             }
             // 翌日の予定も出す設定なら、続けて並べる。
-            if (settings.StripTomorrow && settings.StripRange == 0)
+            if (settings.StripTomorrow && settings.StripRange == AppSettings.RangeAll)
                 foreach (var item in EventsOn(date.AddDays(1))
                     .Where(e => !settings.StripNoAllDay || !string.IsNullOrEmpty(e.Time))
                     .OrderBy(e => e.Time))
@@ -519,8 +519,8 @@ internal sealed partial class Welnelio : Window
         get
         {
             // いま・次を選んでいるときは、その指定を残して答える。
-            var range = settings.StripRange == 2 ? "いまの予定"
-                : settings.StripRange == 1 ? "これからの予定" : "予定";
+            var range = settings.StripRange == AppSettings.RangeNow ? "いまの予定"
+                : settings.StripRange == AppSettings.RangeNowAndNext ? "これからの予定" : "予定";
             if (!settings.StripNoEvents)
                 return settings.StripNoTodos ? range + "なし" : range + "・To Do なし";
             return "To Do なし";

@@ -143,7 +143,7 @@ internal sealed partial class Welnelio : Window
     {
         StackPanel panel = new StackPanel();
         ColorChoices(panel, "テーマカラー", theme.Hue.Key, false,
-            value => ChangeSettings(s => s.ThemeColor = value == "blue" ? null : value),
+            value => ChangeSettings(s => s.ThemeColor = value == Palette.DefaultKey ? null : value),
             new Thickness(-1, 0, 0, 0));
         return panel;
     }

@@ -29,7 +29,7 @@ internal sealed partial class Welnelio : Window {
     if (visible != null) { visible.Activate(); return; }
     // Unless TaskbarMode is 1, opening the strip minimizes the main window, so the two do not show
     // at the same time.
-    if (settings.TaskbarMode != 1 && IsVisible && WindowState != WindowState.Minimized)
+    if (settings.TaskbarMode != AppSettings.TaskbarAlways && IsVisible && WindowState != WindowState.Minimized)
       WindowState = WindowState.Minimized;
     if (mini != null) { mini.Activate(); return; }
     miniIndex = 0;
@@ -282,7 +282,7 @@ internal sealed partial class Welnelio : Window {
     var panel = new StackPanel { Width = 300, Margin = new Thickness(13) };
     var header = new DockPanel();
     var close = Button("×", CloseMiniOrList, false, false, false);
-    close.ToolTip = settings.TaskbarMode == 1 ? "一覧を閉じる" : "ミニ表示を閉じる";
+    close.ToolTip = settings.TaskbarMode == AppSettings.TaskbarAlways ? "一覧を閉じる" : "ミニ表示を閉じる";
     DockPanel.SetDock(close, Dock.Right); header.Children.Add(close);
     header.Children.Add(Label(DateTime.Today.ToString("M月d日（ddd）", Ja), 18, theme.Ink, FontWeights.SemiBold));
     panel.Children.Add(header);
@@ -326,7 +326,7 @@ internal sealed partial class Welnelio : Window {
     if (!IsVisible) Show();
     if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
     // In TaskbarMode 1 the strip stays on the taskbar and only its popup is closed.
-    if (mini != null && settings.TaskbarMode != 1) mini.Close();
+    if (mini != null && settings.TaskbarMode != AppSettings.TaskbarAlways) mini.Close();
     else if (miniPopup != null) miniPopup.IsOpen = false;
     Activate();
   }
