@@ -28,28 +28,27 @@ internal static class TaskbarSpace
     {
         try
         {
-            AutomationElement el = AutomationElement.FromHandle(bar);
-            CacheRequest req = new CacheRequest();
+            AutomationElement root = AutomationElement.FromHandle(bar);
+            CacheRequest request = new CacheRequest();
             // With mode None the found elements carry only the cached properties added below, so
             // reading their live properties would throw.
-            req.AutomationElementMode = AutomationElementMode.None;
-            req.TreeScope = TreeScope.Element;
-            req.Add(AutomationElement.BoundingRectangleProperty);
-            req.Add(AutomationElement.IsOffscreenProperty);
+            request.AutomationElementMode = AutomationElementMode.None;
+            request.TreeScope = TreeScope.Element;
+            request.Add(AutomationElement.BoundingRectangleProperty);
+            request.Add(AutomationElement.IsOffscreenProperty);
             AutomationElementCollection buttons;
             // The cache request is active only around FindAll, which is enough for the returned
             // buttons to carry the cached rectangle and off-screen flag.
-            using (req.Activate())
+            using (request.Activate())
             {
-                buttons = el.FindAll(TreeScope.Descendants,
+                buttons = root.FindAll(TreeScope.Descendants,
                     new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button));
             }
             List<Span> result = new List<Span>();
-            foreach (AutomationElement el2 in buttons)
+            foreach (AutomationElement button in buttons)
             {
-                AutomationElement.AutomationElementInformation info = el2.Cached;
-                Rect rect = info.BoundingRectangle;
-                if (el2.Cached.IsOffscreen) continue;
+                Rect rect = button.Cached.BoundingRectangle;
+                if (button.Cached.IsOffscreen) continue;
                 if (rect.IsEmpty || rect.Width <= 0 || rect.Height <= 0) continue;
                 double centerY = rect.Top + rect.Height / 2;
                 if (centerY < barTop || centerY > barBottom) continue;

@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
-using BrushesLib = System.Windows.Media.Brushes;
 using FontFamily = System.Windows.Media.FontFamily;
 
 sealed partial class Welnelio : Window {
@@ -424,8 +423,8 @@ sealed partial class Welnelio : Window {
 	Button Button(object caption, Action action, bool primary = false, bool selected = false, bool card = false) {
 		// When flags combine, primary wins over selected, and selected wins over card. A plain
 		// button is transparent until it is hovered.
-		var background = primary ? theme.Accent : selected ? theme.Tint : card ? theme.Card : BrushesLib.Transparent;
-		var border = primary || selected ? theme.Accent : card ? theme.Line : BrushesLib.Transparent;
+		var background = primary ? theme.Accent : selected ? theme.Tint : card ? theme.Card : Brushes.Transparent;
+		var border = primary || selected ? theme.Accent : card ? theme.Line : Brushes.Transparent;
 		var foreground = primary ? theme.AccentInk : theme.Ink;
 		var button = new Button { Content = caption, Background = background, BorderBrush = border,
 			Foreground = foreground, Padding = new Thickness(11, 6, 11, 6), MinHeight = 34, FontSize = 13,
@@ -442,20 +441,20 @@ sealed partial class Welnelio : Window {
 		presenterFactory.SetValue(VerticalAlignmentProperty, new TemplateBindingExtension(VerticalContentAlignmentProperty));
 		frameFactory.AppendChild(presenterFactory);
 		var template = new ControlTemplate(typeof(Button)) { VisualTree = frameFactory };
-		var hover = new System.Windows.Trigger { Property = IsMouseOverProperty, Value = true };
+		var hover = new Trigger { Property = IsMouseOverProperty, Value = true };
 		// Primary buttons keep their accent fill on hover, and only the border changes.
 		if (!primary)
 			hover.Setters.Add(new Setter(Border.BackgroundProperty, theme.Hover, "Frame"));
 		hover.Setters.Add(new Setter(Border.BorderBrushProperty,
 			primary ? theme.Ink : theme.Accent, "Frame"));
 		template.Triggers.Add(hover);
-		var focus = new System.Windows.Trigger { Property = IsKeyboardFocusedProperty, Value = true };
+		var focus = new Trigger { Property = IsKeyboardFocusedProperty, Value = true };
 		focus.Setters.Add(new Setter(Border.BorderBrushProperty, primary ? theme.Ink : theme.Accent, "Frame"));
 		// Keyboard focus doubles the border width, which keeps focus visible without the default
 		// focus rectangle.
 		focus.Setters.Add(new Setter(Border.BorderThicknessProperty, new Thickness(2), "Frame"));
 		template.Triggers.Add(focus);
-		var disabled = new System.Windows.Trigger { Property = IsEnabledProperty, Value = false };
+		var disabled = new Trigger { Property = IsEnabledProperty, Value = false };
 		disabled.Setters.Add(new Setter(OpacityProperty, 0.45));
 		template.Triggers.Add(disabled);
 		button.Template = template;

@@ -236,7 +236,7 @@ internal sealed partial class Welnelio : Window {
     }
 
     IEnumerable<Entry> DayItems(DateTime day) {
-        return EventsOn(day).Concat(this.entries.Where(e => !e.IsEvent && IsDay(e, day)));
+        return EventsOn(day).Concat(entries.Where(e => !e.IsEvent && IsDay(e, day)));
     }
 
     // 繰り返しの予定を編集/削除するとき、この予定だけ・これ以降・すべてを聞く。

@@ -64,7 +64,7 @@ internal sealed partial class Welnelio : Window
                 button.Padding = new Thickness(9, 4, 9, 4);
                 button.Background = chosen ? theme.Tint : theme.Card;
                 button.BorderBrush = chosen ? theme.Accent : theme.Line;
-                System.Windows.Automation.AutomationProperties.SetName(button,
+                AutomationProperties.SetName(button,
                     "予定 " + text + (chosen ? "（選択中）" : ""));
                 choices.Children.Add(button);
             };
@@ -101,7 +101,7 @@ internal sealed partial class Welnelio : Window
             check.Width = 26;
             check.Padding = new Thickness(0, 2, 0, 2);
             check.ToolTip = item.Done ? "未完了に戻す" : "完了にする";
-            System.Windows.Automation.AutomationProperties.SetName(check,
+            AutomationProperties.SetName(check,
                 check.ToolTip + " " + item.Title);
             row.Children.Add(check);
 
@@ -331,7 +331,7 @@ internal sealed partial class Welnelio : Window
         panel.Children.Add(link);
     }
 
-    private static void AddGoogleText(Panel panel, string text, System.Windows.Media.Brush color)
+    private static void AddGoogleText(Panel panel, string text, Brush color)
     {
         TextBlock line = Label(text, 13, color);
         line.TextWrapping = TextWrapping.Wrap;

@@ -483,9 +483,9 @@ using UserControl = System.Windows.Controls.UserControl;
                 Border swatch = BrandMark(18, 10);
                 swatch.Margin = new Thickness(0, 0, 6, 0);
                 band.Children.Add(swatch);
-                TextBlock em = Label("今日", 11, colors.Accent, FontWeights.SemiBold);
-                em.Margin = new Thickness(0, 0, 6, 0);
-                band.Children.Add(em);
+                TextBlock today = Label("今日", 11, colors.Accent, FontWeights.SemiBold);
+                today.Margin = new Thickness(0, 0, 6, 0);
+                band.Children.Add(today);
                 band.Children.Add(Label("10:00　打ち合わせ", 11, colors.Ink));
                 bar.Children.Add(band);
             }

@@ -16,7 +16,7 @@ internal sealed partial class Welnelio : Window
         AddFieldLabel(panel, "繰り返し");
         var types = new[] { "しない", "毎日", "毎週", "毎月", "曜日を選ぶ" };
         var kindRow = new UniformGrid { Columns = types.Length, Margin = new Thickness(0, 0, -6, 6) };
-        var days7 = new UniformGrid { Columns = 7, Margin = new Thickness(0, 0, -4, 4) };
+        var dayRow = new UniformGrid { Columns = 7, Margin = new Thickness(0, 0, -4, 4) };
         var hint = Label("", 12, theme.Muted);
         hint.Margin = new Thickness(2, 0, 0, 9);
         hint.TextWrapping = TextWrapping.Wrap;
@@ -46,7 +46,7 @@ internal sealed partial class Welnelio : Window
                 dayButtons[i].BorderBrush = on ? theme.Accent : theme.Line;
                 AutomationProperties.SetName(dayButtons[i], "曜日 " + RepeatKind.DayNames[i] + (on ? "（選択中）" : ""));
             }
-            days7.Visibility = kind == RepeatKind.Days ? Visibility.Visible : Visibility.Collapsed;
+            dayRow.Visibility = kind == RepeatKind.Days ? Visibility.Visible : Visibility.Collapsed;
             var day = date() ?? DateTime.Today;
             // This is a throwaway Entry built only so RepeatKind.Text can word the hint. It is
             // never stored.
@@ -80,10 +80,10 @@ internal sealed partial class Welnelio : Window
             b.Margin = new Thickness(0, 0, 4, 0);
             b.Padding = new Thickness(0, 5, 0, 5);
             dayButtons.Add(b);
-            days7.Children.Add(b);
+            dayRow.Children.Add(b);
         }
         panel.Children.Add(kindRow);
-        panel.Children.Add(days7);
+        panel.Children.Add(dayRow);
         panel.Children.Add(hint);
         show();
         return show;

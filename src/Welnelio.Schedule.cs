@@ -57,8 +57,8 @@ sealed partial class Welnelio
         heading.Children.Add(dayRow);
         int busy = BusyMinutes(timed);
         string timedText = timed.Count == 0 ? "時間の決まった予定はありません" : "時間の決まった予定 " + timed.Count + " 件" + (busy > 0 ? "・予定が入っている時間 " + Duration(busy) : "");
-        string rout = RoutineText(day);
-        heading.Children.Add(Label(timedText + (rout == null ? "" : "　" + rout), 13, theme.Muted, FontWeights.Normal));
+        string routine = RoutineText(day);
+        heading.Children.Add(Label(timedText + (routine == null ? "" : "　" + routine), 13, theme.Muted, FontWeights.Normal));
         nav.Children.Add(heading);
         content.Children.Add(nav);
 
@@ -219,15 +219,15 @@ sealed partial class Welnelio
 
         if (day == DateTime.Today)
         {
-            Grid hold = new Grid { Height = NowMarkSize, IsHitTestVisible = false };
-            hold.Children.Add(new Border { Height = 2, Background = theme.Warning, Margin = new Thickness(4, 0, 0, 0) });
-            hold.Children.Add(new System.Windows.Shapes.Ellipse { Width = NowMarkSize, Height = NowMarkSize, Fill = theme.Warning, HorizontalAlignment = HorizontalAlignment.Left });
-            Canvas.SetTop(hold, NowTop());
-            Canvas.SetLeft(hold, -5);
-            layer.Children.Add(hold);
-            nowLine = hold;
+            Grid nowMark = new Grid { Height = NowMarkSize, IsHitTestVisible = false };
+            nowMark.Children.Add(new Border { Height = 2, Background = theme.Warning, Margin = new Thickness(4, 0, 0, 0) });
+            nowMark.Children.Add(new Ellipse { Width = NowMarkSize, Height = NowMarkSize, Fill = theme.Warning, HorizontalAlignment = HorizontalAlignment.Left });
+            Canvas.SetTop(nowMark, NowTop());
+            Canvas.SetLeft(nowMark, -5);
+            layer.Children.Add(nowMark);
+            nowLine = nowMark;
             nowLineDay = day;
-            System.Windows.Automation.AutomationProperties.SetName(hold, "現在の時刻");
+            System.Windows.Automation.AutomationProperties.SetName(nowMark, "現在の時刻");
         }
 
         layer.SizeChanged += delegate
@@ -350,13 +350,13 @@ sealed partial class Welnelio
         DragKind kind = DragKind.None;
         double downY = 0;
         Point downPoint = new Point();
-        int start0 = block.Start, end0 = block.End;
+        int dragStart = block.Start, dragEnd = block.End;
         // 長押しはタイマーのほか、経過時間を Stopwatch でも測る
         System.Windows.Threading.DispatcherTimer hold = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         System.Diagnostics.Stopwatch held = new System.Diagnostics.Stopwatch();
         Func<FrameworkElement> layer = delegate { return VisualTreeHelper.GetParent(button) as FrameworkElement; };
 
-        System.Action beginMove = delegate
+        Action beginMove = delegate
         {
             hold.Stop();
             kind = DragKind.Move;
@@ -364,7 +364,7 @@ sealed partial class Welnelio
             Panel.SetZIndex(button, 5);
             button.Cursor = System.Windows.Input.Cursors.SizeAll;
         };
-        System.Action restore = delegate
+        Action restore = delegate
         {
             button.Opacity = 1;
             Panel.SetZIndex(button, 0);
@@ -391,7 +391,7 @@ sealed partial class Welnelio
             else Panel.SetZIndex(button, 5);
             downY = args.GetPosition(layer()).Y;
             downPoint = point;
-            start0 = block.Start; end0 = block.End;
+            dragStart = block.Start; dragEnd = block.End;
             // Capturing the mouse keeps moves and the release coming to this button after the
             // pointer leaves it; Handled stops the button's own click from opening the editor.
             button.CaptureMouse(); args.Handled = true;
@@ -428,10 +428,10 @@ sealed partial class Welnelio
             // DragTimes tells the edges apart by the DragKind value (Top or Bottom; anything else
             // moves the block).
             Tuple<int, int> range = DragTimes((int)kind, block.Start, block.End, moved);
-            start0 = range.Item1; end0 = range.Item2;
+            dragStart = range.Item1; dragEnd = range.Item2;
             // An open-ended entry stays open while being moved or while its top edge is dragged;
             // only a bottom-edge drag gives it a visible end.
-            ShowEventBlock(button, entry, start0, end0, block.Open && kind != DragKind.Bottom);
+            ShowEventBlock(button, entry, dragStart, dragEnd, block.Open && kind != DragKind.Bottom);
             ScrollWhileDragging(button, args);              // スクロールの中でも、画面の端に近づけば行き先の時刻まで運べる
             args.Handled = true;
         };
@@ -445,7 +445,7 @@ sealed partial class Welnelio
             {
                 // Move is neither edge, so DragTimes takes the whole-block move path.
                 Tuple<int, int> range = DragTimes((int)DragKind.Move, block.Start, block.End, (args.GetPosition(layer()).Y - downY) * 60 / HourHeight);
-                start0 = range.Item1; end0 = range.Item2;
+                dragStart = range.Item1; dragEnd = range.Item2;
                 kind = DragKind.Move;
             }
             DragKind finished = kind;
@@ -463,12 +463,12 @@ sealed partial class Welnelio
             if (finished == DragKind.None) return;
             // A drop that rounds back to the same 5-minute slot writes nothing and only redraws
             // the original block.
-            if (start0 == block.Start && end0 == block.End) { restore(); return; }
+            if (dragStart == block.Start && dragEnd == block.End) { restore(); return; }
             Entry changed = entry.Copy();              // 終了時刻のないものは、動かしても終了時刻を決めない
-            changed.Time = Clock(start0);
+            changed.Time = Clock(dragStart);
             // For an open-ended entry, the stored EndTime is written only when the bottom edge was
             // dragged; otherwise the existing value is kept.
-            changed.EndTime = (block.Open && finished != DragKind.Bottom) ? entry.EndTime : Clock(end0);
+            changed.EndTime = (block.Open && finished != DragKind.Bottom) ? entry.EndTime : Clock(dragEnd);
             if (!CommitEdit(entry, changed, this)) restore();   // 変更できなかったときは元の表示に戻す
         };
         button.LostMouseCapture += delegate(object sender, System.Windows.Input.MouseEventArgs args)

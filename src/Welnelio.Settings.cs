@@ -135,10 +135,10 @@ using System.Windows.Threading;
             int[] marksAt = { startHour, (startHour + endHour) / 2, endHour };
             foreach (int mark in marksAt)
             {
-                var t = Label(Clock(mark * 60), 11, theme.Muted);
-                t.HorizontalAlignment = mark == startHour ? HorizontalAlignment.Left
+                var label = Label(Clock(mark * 60), 11, theme.Muted);
+                label.HorizontalAlignment = mark == startHour ? HorizontalAlignment.Left
                         : mark == endHour ? HorizontalAlignment.Right : HorizontalAlignment.Center;
-                scale.Children.Add(t);
+                scale.Children.Add(label);
             }
             body.Children.Add(scale);
 
@@ -172,9 +172,9 @@ using System.Windows.Threading;
                 line.Children.Add(rest);
             }
 
-            var text2 = Label(text, 14, theme.Ink, FontWeights.SemiBold);
-            text2.TextTrimming = TextTrimming.CharacterEllipsis;
-            line.Children.Add(text2);
+            var title = Label(text, 14, theme.Ink, FontWeights.SemiBold);
+            title.TextTrimming = TextTrimming.CharacterEllipsis;
+            line.Children.Add(title);
 
             return line;
         }

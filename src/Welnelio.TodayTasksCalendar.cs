@@ -20,11 +20,11 @@ sealed partial class Welnelio : Window {
     AddTodaySchedule(today);
     // With no date, `e.Date <= today` is false, so undated to-dos appear only in the fallback "all
     // to-dos" list.
-    var today_tasks = entries.Where(e => !e.IsEvent && !e.Done && e.Date <= today)
+    var todayTasks = entries.Where(e => !e.IsEvent && !e.Done && e.Date <= today)
       .OrderBy(e => e.Date).ThenByDescending(e => e.Priority).ThenBy(e => e.Title);
     // If nothing is due by today the section shows every open to-do instead, so the empty message
     // is needed only there.
-    if (today_tasks.Any()) AddSection(content, "今日までの To Do", today_tasks, null);
+    if (todayTasks.Any()) AddSection(content, "今日までの To Do", todayTasks, null);
     else AddSection(content, "全体の To Do", entries.Where(e => !e.IsEvent && !e.Done)
       .OrderBy(e => e.Date ?? DateTime.MaxValue).ThenByDescending(e => e.Priority).ThenBy(e => e.Title), "未完了の To Do はありません。");
     AddSection(content, "今日の予定", EventsOn(today).OrderBy(e => e.Time), "今日の予定はありません。",
@@ -114,12 +114,12 @@ sealed partial class Welnelio : Window {
     card.Children.Add(grid);
     var rows = DayItems(selectedDay).OrderBy(e => !e.IsEvent).ThenBy(e => e.Done)
       .ThenByDescending(e => e.Priority).ThenBy(e => e.Time);
-    var today_add = Button("＋  To Do", delegate { Edit(null, false, selectedDay); });
+    var addTask = Button("＋  To Do", delegate { Edit(null, false, selectedDay); });
     // Copies selectedDay into a local so the click handler uses the day drawn now, even if
     // selectedDay changes before the button is clicked.
     var shown = selectedDay;
     var scheduleButton = Button("スケジュールで見る", delegate { ShowSchedule(shown); });
-    AddSection(content, selectedDay.ToString("M月d日（ddd）", Ja), rows, "この日の予定・To Do はありません。", today_add, scheduleButton); }
+    AddSection(content, selectedDay.ToString("M月d日（ddd）", Ja), rows, "この日の予定・To Do はありません。", addTask, scheduleButton); }
   // 月カレンダーの曜日見出し。
   private UniformGrid WeekdayHeaders() {
     var headers = new UniformGrid { Columns = 7, Margin = new Thickness(0, 2, 0, 4) };
@@ -181,20 +181,20 @@ sealed partial class Welnelio : Window {
     button.ToolTip = (items == null ? "" : string.Join("\n", items.OrderBy(e => !e.IsEvent).ThenBy(e => e.Time ?? "")
       .Select(e => (e.IsEvent ? TimeRange(e) : "To Do") + "　" + e.Title)) + "\n")
       + "ダブルクリックでスケジュールを開く・右クリックでこの日の予定を表示";
-    button.PreviewMouseLeftButtonDown += delegate(object sender, System.Windows.Input.MouseButtonEventArgs args) {
+    button.PreviewMouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs args) {
       // The double click is caught in the preview phase, so ShowSchedule runs before the button's
       // own click; marking it handled keeps the second click from also running ShowDay.
       if (args.ClickCount != 2) return;
       args.Handled = true;
       ShowSchedule(date); };
-    button.MouseRightButtonUp += delegate(object sender, System.Windows.Input.MouseButtonEventArgs args) {
+    button.MouseRightButtonUp += delegate(object sender, MouseButtonEventArgs args) {
       args.Handled = true;
       OpenDayPeek(button, date, true); };
-    button.PreviewKeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs args) {
+    button.PreviewKeyDown += delegate(object sender, KeyEventArgs args) {
       // Both the context-menu key and Shift+F10 open the preview from the keyboard, mirroring
       // right-click; the false argument tells OpenDayPeek that the mouse did not open it. F10
       // arrives as a system key, so it is read from SystemKey.
-      if (args.Key == Key.Apps || (args.Key == Key.System && args.SystemKey == Key.F10 && System.Windows.Input.Keyboard.Modifiers == ModifierKeys.Shift)) {
+      if (args.Key == Key.Apps || (args.Key == Key.System && args.SystemKey == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift)) {
         args.Handled = true;
         OpenDayPeek(button, date, false); } };
 
@@ -230,14 +230,14 @@ sealed partial class Welnelio : Window {
       stack.Children.Add(EntryRow(entry));
       // Only events get rows for their linked tasks, which are placed right after the event's own
       // row and before the next separator.
-      System.Windows.UIElement taskRows = entry.IsEvent ? TaskRows(entry) : null;
+      UIElement taskRows = entry.IsEvent ? TaskRows(entry) : null;
       if (taskRows != null) stack.Children.Add(taskRows);
     }
     // The empty note is shown only when no row was added, so it never appears together with
     // entries.
     if (stack.Children.Count == 0) { var note = Label(empty, 13, theme.Muted); note.Margin = new Thickness(15); stack.Children.Add(note); }
     panel.Children.Add(Card(stack, new Thickness(0, 0, 0, 20))); }
-  private System.Windows.UIElement EntryRow(Entry entry) {
+  private UIElement EntryRow(Entry entry) {
     var grid = new DockPanel { Margin = new Thickness(12, 6, 8, 6), MinHeight = 46 };
     if (entry.IsEvent) {
       var mark = IconBadge(entry, 32, 16);

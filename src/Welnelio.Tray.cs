@@ -90,7 +90,7 @@ internal sealed partial class Welnelio : Window
                     tray.MouseClick += (sender, args) =>
                     {
                         // ミニ表示は左クリック一回で出す。
-                        if (args.Button == System.Windows.Forms.MouseButtons.Left) ShowMini();
+                        if (args.Button == MouseButtons.Left) ShowMini();
                     };
                     // 日付が変わったら予定を読み直す。開きっぱなしの画面が昨日のままでは困る。
                     var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
@@ -282,7 +282,7 @@ internal sealed partial class Welnelio : Window
         // 出しっぱなしのウィンドウや設定が開いている間は、落とさない。編集中の入力を
         // 保存されずに捨てないため。開いている窓を出して見せる。
         if (OwnedWindows.Cast<Window>().Any(w => w.IsVisible)
-            || !Welnelio.IsWindowEnabled(new WindowInteropHelper(this).Handle))
+            || !IsWindowEnabled(new WindowInteropHelper(this).Handle))
         {
             OpenFromTray();
             return;
