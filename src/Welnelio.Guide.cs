@@ -7,16 +7,11 @@ using System.Text;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using Button = System.Windows.Controls.Button;
-using Control = System.Windows.Controls.Control;
 using MessageBox = System.Windows.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;
-using ProgressBar = System.Windows.Controls.ProgressBar;
 using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
-using UserControl = System.Windows.Controls.UserControl;
 
     sealed partial class Welnelio
     {

@@ -1,23 +1,10 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Drawing.Design;
 using System.Globalization;
 using System.Linq;
-using System.Runtime;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Forms;
-using System.Windows.Media.Media3D;
-using Forms = System.Windows.Forms;
-using MessageBox = System.Windows.MessageBox;
-using WFColorDialog = System.Windows.Forms.ColorDialog;
 
 internal sealed partial class Welnelio : Window
 {

@@ -4,13 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Automation;
-using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using Microsoft.Win32;
 
 sealed partial class Welnelio : Window
 {
