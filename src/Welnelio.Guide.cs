@@ -129,7 +129,7 @@ using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
             // so full screen is only judged on the taskbar's monitor.
             if (bar == IntPtr.Zero || onScreen != MonitorFromWindow(bar, 2 /* MONITOR_DEFAULTTONEAREST */))
                 return false;
-            BarRect frame;
+            ScreenRect frame;
             // GetMonitorInfo needs Size set to the structure's size before it fills it in.
             MonitorInfo area = new MonitorInfo { Size = Marshal.SizeOf(typeof(MonitorInfo)) };
             if (!GetWindowRect(front, out frame) || !GetMonitorInfo(onScreen, ref area)) return false;

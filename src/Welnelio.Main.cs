@@ -104,7 +104,7 @@ internal sealed partial class Welnelio : Window
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string className, string title);
     [DllImport("user32.dll")]
-    static extern bool GetWindowRect(IntPtr window, out BarRect rect);
+    static extern bool GetWindowRect(IntPtr window, out ScreenRect rect);
     [DllImport("user32.dll")]
     static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
     [DllImport("user32.dll")]
@@ -195,13 +195,13 @@ internal sealed partial class Welnelio : Window
         var area = new MonitorInfo { Size = Marshal.SizeOf(typeof(MonitorInfo)) };
         var source = HwndSource.FromHwnd(own);
         if (source == null || source.CompositionTarget == null || !GetMonitorInfo(MonitorFromWindow(own, 2 /* MONITOR_DEFAULTTONEAREST */), ref area)) return;
-        BarRect work = area.Work;
+        ScreenRect work = area.Work;
         // ページが収まる幅より手前にある窓は、重なっても構わないものとして見ない。
         int least = work.Left + (int)Math.Ceiling(MinWidth * source.CompositionTarget.TransformToDevice.M11);
         int right = work.Right;
         EnumWindows((window, data) =>
         {
-            BarRect frame;
+            ScreenRect frame;
             int cloaked;
             if (window == own || !IsWindowVisible(window) || !GetWindowRect(window, out frame) || frame.Left < least || frame.Left >= right
                 || frame.Top >= work.Bottom || frame.Bottom <= work.Top || frame.Right <= frame.Left) return true;

@@ -176,7 +176,7 @@ sealed partial class Welnelio : Window
         await ConnectAsync();
     }
 
-    struct BarRect
+    struct ScreenRect
     {
         public int Left;
         public int Top;
@@ -198,8 +198,8 @@ sealed partial class Welnelio : Window
     struct MonitorInfo
     {
         public int Size;
-        public BarRect Monitor;
-        public BarRect Work;
+        public ScreenRect Monitor;
+        public ScreenRect Work;
         public int Flags;
     }
 

@@ -69,7 +69,7 @@ internal sealed partial class Welnelio : Window {
   void PositionMini() {
     var handle = new WindowInteropHelper(mini).Handle;
     var taskbar = FindWindow("Shell_TrayWnd", null);
-    BarRect bar;
+    ScreenRect bar;
     if (handle == IntPtr.Zero || !GetWindowRect(taskbar, out bar)) return;
     var source = HwndSource.FromHwnd(handle);
     if (source == null || source.CompositionTarget == null) return;
@@ -78,7 +78,7 @@ internal sealed partial class Welnelio : Window {
     // scaled to device pixels. At 150% scaling the strip can use the range from Left+72 to
     // Right-225.
     int start = bar.Left + (int)(48 * scale.M11), end = bar.Right - (int)(150 * scale.M11);
-    BarRect tray;
+    ScreenRect tray;
     bool hasTray = GetWindowRect(FindWindowEx(taskbar, IntPtr.Zero, "TrayNotifyWnd", null), out tray)
       && tray.Left > start;
     if (hasTray) end = tray.Left - 4;
@@ -88,7 +88,7 @@ internal sealed partial class Welnelio : Window {
     int width = vertical ? bar.Right - bar.Left : Math.Min((int)(250 * scale.M11), Math.Max(1, end - start));
     int left = vertical ? bar.Left : miniOnLeft ? start : end - width;
     if (!vertical) {
-      ReadStripRoom(taskbar, bar, hasTray ? tray : (BarRect?)null, scale.M11);
+      ReadStripRoom(taskbar, bar, hasTray ? tray : (ScreenRect?)null, scale.M11);
       TaskbarSpace.Span? room = stripRoom == null ? (TaskbarSpace.Span?)null : (miniOnLeft ? stripRoom[0] : stripRoom[1]);
       if (room.HasValue) {
         int referenceWidth = AppSettings.StripWidths[settings.StripWidth];
@@ -105,7 +105,7 @@ internal sealed partial class Welnelio : Window {
     int height = vertical ? Math.Min((int)(48 * scale.M22), bar.Bottom - bar.Top) : bar.Bottom - bar.Top;
     // These vertical offsets are scaled to device pixels, like the horizontal ones above.
     int top = vertical ? (miniOnLeft ? bar.Top + (int)(48 * scale.M22) : bar.Bottom - height - (int)(150 * scale.M22)) : bar.Top;
-    BarRect current;
+    ScreenRect current;
     // When the strip already sits at the computed bounds, it skips the move and only re-asserts
     // topmost, so the 100 ms timer does not call SetWindowPos with a new size on every tick.
     if (GetWindowRect(handle, out current) && current.Left == left && current.Top == top && current.Right == left + width && current.Bottom == top + height) {
@@ -117,7 +117,7 @@ internal sealed partial class Welnelio : Window {
     SetWindowPos(handle, new IntPtr(-1), left, top, width, height, 16);
   }
 
-  void ReadStripRoom(IntPtr bar, BarRect bounds, BarRect? tray, double scale) {
+  void ReadStripRoom(IntPtr bar, ScreenRect bounds, ScreenRect? tray, double scale) {
     // The taskbar scan runs at most once every two seconds and never overlaps another scan.
     // Callers use whatever stripRoom was read last, which may be null before the first scan
     // completes.
