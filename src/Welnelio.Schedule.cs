@@ -99,10 +99,10 @@ sealed partial class Welnelio
             content.Children.Add(hint);
         }
         ScrollViewer outer = scroll;
-        Action<FrameworkElement, FrameworkElement, double> fit = delegate(FrameworkElement card0, FrameworkElement host, double extra)
+        Action<FrameworkElement, FrameworkElement, double> fit = delegate(FrameworkElement target, FrameworkElement host, double extra)
         {
-            if (!card0.IsLoaded || outer.ViewportHeight <= 0) return;
-            double top = card0.TranslatePoint(new Point(0, 0), host).Y;
+            if (!target.IsLoaded || outer.ViewportHeight <= 0) return;
+            double top = target.TranslatePoint(new Point(0, 0), host).Y;
             // The timeline fills the rest of the outer viewport but is never shorter than 300; 26
             // more is taken off when the hint line sits below the card.
             frame.Height = Math.Max(300, outer.ViewportHeight - top - extra - (allDay.Count == 0 ? 26 : 0));
